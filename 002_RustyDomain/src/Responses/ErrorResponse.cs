@@ -1,0 +1,11 @@
+using System;
+
+namespace Rusty.Domain.Responses
+{
+    public class ErrorResponse : IPooledRconResponse
+    {
+        public string Content { get; set; }
+
+        public Guid ConnectionId { get; set; }
+    }
+}

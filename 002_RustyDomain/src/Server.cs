@@ -1,0 +1,8 @@
+using System.Net.Sockets;
+
+namespace Rusty.Domain
+{
+    internal class Server
+    {
+    }
+}
