@@ -134,7 +134,7 @@ namespace Rusty.Domain
             return true;
         }
 
-        void IDisposable.Dispose()
+        public void Dispose()
         {
             if (_client != null)
             {

@@ -11,6 +11,7 @@ namespace Rusty.Domain
             Callback = callback;
             RequestId = requestId;
             Command = command;
+            SentAt = DateTime.Now;
         }
 
         public int RequestId { get; set; }
@@ -20,5 +21,7 @@ namespace Rusty.Domain
         public RconCommand Command { get; set; }
 
         public RequestState State { get; set; }
+
+        public DateTime SentAt { get; set; }
     }
 }

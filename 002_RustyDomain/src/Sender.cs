@@ -78,6 +78,7 @@ namespace Rusty.Domain
                     sendCommand(pendingRequest.Value.Command, pendingRequest.Value.RequestId);
 
                     pendingRequest.Value.State = RequestState.Sent;
+                    pendingRequest.Value.SentAt = DateTime.Now;
                 }
 
                 Thread.Sleep(100);
