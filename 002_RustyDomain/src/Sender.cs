@@ -46,6 +46,7 @@ namespace Rusty.Domain
                     request.State = RequestState.Sent;
 
                     _client.Requests[request.RequestId] = request;
+                    _stream.Write(bytes, 0, bytes.Length);
                 }
                 catch
                 {
