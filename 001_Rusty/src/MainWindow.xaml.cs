@@ -969,7 +969,7 @@ namespace Rusty
             {
                 try
                 {
-                    if (RconClient == null)
+                    if (RconClient == null || !RconClient.Connected)
                     {
                         Output("Connecting to server on auxiliary port...");
                         var profile = this.Profile;
