@@ -14,13 +14,15 @@ namespace MahApps.Metro.Controls
         public MetroWindow()
         {
             var commands = new FrameworkElementFactory(typeof(ContentPresenter));
-            commands.SetValue(ContentPresenter.ContentSourceProperty, "WindowCommands");
+            commands.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(WindowCommandsProperty));
             commands.SetValue(DockPanel.DockProperty, Dock.Top);
             commands.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Right);
 
             var dock = new FrameworkElementFactory(typeof(DockPanel));
             dock.AppendChild(commands);
-            dock.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(ContentProperty));
+            dock.AppendChild(content);
 
             var adorner = new FrameworkElementFactory(typeof(AdornerDecorator));
             adorner.AppendChild(dock);

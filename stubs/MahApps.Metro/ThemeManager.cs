@@ -1,8 +1,10 @@
-// Stand-in for the MahApps.Metro library (not served by NuGet): light and dark colours applied by
-// overriding the system brushes that the standard WPF controls draw with.
+// Stand-in for the MahApps.Metro library (not served by NuGet): the dark theme is a set of plain
+// styles over the standard WPF controls, the light theme the controls' own look.
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
+using MahApps.Metro.Controls;
 
 namespace MahApps.Metro
 {
@@ -21,8 +23,9 @@ namespace MahApps.Metro
 
     public static class ThemeManager
     {
-        private static readonly ResourceKey[] BackgroundKeys = { SystemColors.WindowBrushKey, SystemColors.ControlBrushKey };
-        private static readonly ResourceKey[] TextKeys = { SystemColors.WindowTextBrushKey, SystemColors.ControlTextBrushKey };
+        private static readonly Brush DarkBackground = Freeze(new SolidColorBrush(Color.FromRgb(0x25, 0x25, 0x25)));
+        private static readonly Brush DarkText = Freeze(new SolidColorBrush(Colors.WhiteSmoke));
+        private static readonly ResourceDictionary DarkStyles = CreateDarkStyles();
 
         /// <summary>
         /// Light with a new accent until ChangeTheme has been called for the application.
@@ -40,27 +43,63 @@ namespace MahApps.Metro
             application.Properties[typeof(Accent)] = accent;
 
             var dark = theme == Theme.Dark;
-            foreach (var key in BackgroundKeys)
+            application.Resources.MergedDictionaries.Remove(DarkStyles);
+            if (dark)
             {
-                SetBrush(application, key, dark ? Color.FromRgb(0x25, 0x25, 0x25) : (Color?)null);
+                application.Resources.MergedDictionaries.Add(DarkStyles);
             }
-            foreach (var key in TextKeys)
+
+            // Windows of derived types are not reached by the Window style.
+            foreach (Window window in application.Windows)
             {
-                SetBrush(application, key, dark ? Colors.WhiteSmoke : (Color?)null);
+                if (dark)
+                {
+                    window.Background = DarkBackground;
+                    window.Foreground = DarkText;
+                }
+                else
+                {
+                    window.ClearValue(Control.BackgroundProperty);
+                    window.ClearValue(Control.ForegroundProperty);
+                }
             }
         }
 
-        // No colour puts the system's own brush back.
-        private static void SetBrush(Application application, ResourceKey key, Color? color)
+        // Surfaces whose templates draw their Background turn dark with light text; the controls
+        // that keep a light surface in their template keep black text.
+        private static ResourceDictionary CreateDarkStyles()
         {
-            if (color == null)
+            var styles = new ResourceDictionary();
+            foreach (var type in new[] { typeof(Window), typeof(TabControl), typeof(GroupBox), typeof(TextBox), typeof(PasswordBox), typeof(ListBox), typeof(ListView) })
             {
-                application.Resources.Remove(key);
+                styles.Add(type, CreateStyle(type, DarkBackground, DarkText));
             }
-            else
+            foreach (var type in new[] { typeof(Label), typeof(CheckBox), typeof(ToggleSwitch) })
             {
-                application.Resources[key] = new SolidColorBrush(color.Value);
+                styles.Add(type, CreateStyle(type, null, DarkText));
             }
+            foreach (var type in new[] { typeof(Button), typeof(ComboBox), typeof(TabItem), typeof(GridViewColumnHeader) })
+            {
+                styles.Add(type, CreateStyle(type, null, Brushes.Black));
+            }
+            return styles;
+        }
+
+        private static Style CreateStyle(Type type, Brush background, Brush text)
+        {
+            var style = new Style(type);
+            if (background != null)
+            {
+                style.Setters.Add(new Setter(Control.BackgroundProperty, background));
+            }
+            style.Setters.Add(new Setter(Control.ForegroundProperty, text));
+            return style;
+        }
+
+        private static Brush Freeze(Brush brush)
+        {
+            brush.Freeze();
+            return brush;
         }
     }
 }
