@@ -502,10 +502,6 @@ namespace Rusty
                                         RunTimedCmd(command, item);
                                     }
                                 }
-                                else
-                                {
-                                    statusHasRunOnce = true;
-                                }
                             }, DispatcherPriority.Background);
                         }
                         catch
@@ -524,7 +520,7 @@ namespace Rusty
                         {
                             player.LastPingWarning = DateTime.Now;
                             var kick = true;
-                            if (Utilities.Profile.WarnHighPingPlayers && player.PingWarningCount <= Utilities.Profile.PingWarnings)
+                            if (Utilities.Profile.WarnHighPingPlayers && player.PingWarningCount < Utilities.Profile.PingWarnings)
                             {
                                 kick = false;
                                 player.PingWarningCount += 1;
@@ -544,6 +540,7 @@ namespace Rusty
                     }
                 }
 
+                statusHasRunOnce = true;
                 this.Dispatcher.Invoke(() =>
                 {
                     RefreshPlayersList();
@@ -702,7 +699,11 @@ namespace Rusty
             {
                 if (!clear)
                 {
-                    var stopOutput = text.StartsWith("hostname");
+                    var stopOutput = text.StartsWith("hostname") && !showNextStatus;
+                    if (text.StartsWith("hostname"))
+                    {
+                        showNextStatus = false;
+                    }
                     var filterLogItem = false;
                     if (filterText && !stopOutput)
                     {
@@ -782,7 +783,7 @@ namespace Rusty
                                         var kick = true;
                                         if (Utilities.Profile.WarnForBannedWords &&
                                             player.BannedWordWarningCount <
-                                            Utilities.Profile.BannedWordsWarningCount - 1)
+                                            Utilities.Profile.BannedWordsWarningCount)
                                         {
                                             SendCommand("say " + player.Name +
                                                         ", You have used a banned word, if you continue you will be kicked.");
@@ -1180,6 +1181,7 @@ namespace Rusty
            {
                SetSpinner(true);
                refreshTimer.Enabled = false;
+               statusHasRunOnce = false;
                if (RconClient != null)
                {
                    RconClient.Dispose();
