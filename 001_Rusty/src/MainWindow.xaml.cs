@@ -1006,9 +1006,12 @@ namespace Rusty
             {
                 showNextStatus = true;
             }
-            var pCount = previousCommands.Count + 1;
-            currentCommandIndex = pCount;
-            previousCommands.Add(pCount, command);
+            lock (previousCommands)
+            {
+                var pCount = previousCommands.Count + 1;
+                currentCommandIndex = pCount;
+                previousCommands.Add(pCount, command);
+            }
 
             if (command.ToLower() == "help" || command == "?" || command.ToLower() == "/help")
             {
@@ -1154,7 +1157,7 @@ namespace Rusty
                 {
                     SetSpinner(true);
                    
-                    RefreshServer(RefreshPlayersList);
+                    RefreshServer(() => Dispatcher.Invoke(() => RefreshPlayersList()));
                     SetSpinner(false);
 
                 }).Start();
@@ -1254,6 +1257,7 @@ namespace Rusty
                SayTextBox.IsEnabled = true;
                SendAdminTextButton.IsEnabled = true;
                AdminTabContent.IsEnabled = true;
+               refreshTimer.Elapsed -= refreshServerInfo;
                refreshTimer.Elapsed += refreshServerInfo;
                refreshTimer.Interval = 180000; //every 3 mins
                refreshTimer.Enabled = true;
@@ -1315,7 +1319,7 @@ namespace Rusty
             if (selectedPlayer != null)
             {
                 var playerName = selectedPlayer.Name;
-                var player = this.RustPlayers.FirstOrDefault(x => x.Name == playerName);
+                var player = this.RustPlayers.FirstOrDefault(x => x.Name == playerName) ?? selectedPlayer;
                 var confirmResult = await DisplayMessage("Ban " + playerName + "?", "Are you sure?", MessageDialogStyle.AffirmativeAndNegative, "Yes", "No");
                 if (confirmResult == MessageDialogResult.Affirmative)
                 {
@@ -1394,7 +1398,7 @@ namespace Rusty
 
                 if (currentCommandIndex > 0)
                 {
-                    textAssignment = previousCommands[currentCommandIndex];
+                    previousCommands.TryGetValue(currentCommandIndex, out textAssignment);
                 }
             }
 
@@ -2158,7 +2162,7 @@ namespace Rusty
                 item.TriggerOnPlayerConnect = this.TimedCommandsTrigerOnPlayer.IsChecked.GetValueOrDefault();
                 item.TriggerOnRustyConnect = this.TimedCommandsOnRustyConnect.IsChecked.GetValueOrDefault();
                 item.Commands = this.TimedCommands.Text;
-                item.TriggerMinutes = Int32.Parse(this.TimedCommandMinutes.Text);
+                item.TriggerMinutes = this.TimedCommandMinutes.Text == string.Empty ? 0 : Int32.Parse(this.TimedCommandMinutes.Text);
                 item.TriggerAtInterval = TimedCommandIntervalTrigger.IsChecked.GetValueOrDefault();
                 item.TriggerSpecificSteamIds = TriggerSpecificSteamIds.IsChecked.GetValueOrDefault();
                 item.TriggerSteamIds = SpecificSteamIdValues.Text;
@@ -2200,14 +2204,14 @@ namespace Rusty
         {
             Utilities.Profile.PingWarnings = WarnHighPingPlayersValue.Text == string.Empty ? 0 : int.Parse(WarnHighPingPlayersValue.Text);
             Utilities.Profile.WarnHighPingPlayers = WarnHighPingPlayers.IsChecked.GetValueOrDefault();
-            Utilities.Profile.VacBannedLimit = int.Parse(KickVacBannedPlayersValue.Text);
+            Utilities.Profile.VacBannedLimit = KickVacBannedPlayersValue.Text == string.Empty ? 0 : int.Parse(KickVacBannedPlayersValue.Text);
             Utilities.Profile.KickVacBannedPlayers = KickVacBannedPlayers.IsChecked.GetValueOrDefault();
             Utilities.Profile.KickHighPingPlayers = KickHighPingPlayers.IsChecked.GetValueOrDefault();
-            Utilities.Profile.PlayerPingLimit = int.Parse(KickHighPingPlayersValue.Text);
+            Utilities.Profile.PlayerPingLimit = KickHighPingPlayersValue.Text == string.Empty ? 0 : int.Parse(KickHighPingPlayersValue.Text);
             Utilities.Profile.KickForBannedWords = KickBannedWords.IsChecked.GetValueOrDefault();
             Utilities.Profile.BannedWords = BannedWords.Text;
             Utilities.Profile.WarnForBannedWords = WarnBannedWords.IsChecked.GetValueOrDefault();
-            Utilities.Profile.BannedWordsWarningCount = int.Parse(WarnBannedWordsValue.Text);
+            Utilities.Profile.BannedWordsWarningCount = WarnBannedWordsValue.Text == string.Empty ? 0 : int.Parse(WarnBannedWordsValue.Text);
             Utilities.SaveProfile();
         }
 

@@ -25,9 +25,9 @@ namespace Rusty
 
         private static SaveContainer _profileData { get; set; }
         /// <summary>
-        /// Loaded lazily on first read. An old data.dat is converted into one active Default
-        /// profile, deleted and saved as rusty.dat. Any failure deletes rusty.dat and falls back to
-        /// an empty container with one active Default profile.
+        /// Loaded lazily on first read. An old data.dat, while there is no rusty.dat yet, is
+        /// converted into one active Default profile, deleted and saved as rusty.dat. Any failure
+        /// deletes rusty.dat and falls back to an empty container with one active Default profile.
         /// </summary>
         public static SaveContainer Profile
         {
@@ -37,7 +37,7 @@ namespace Rusty
                 {
                     try
                     {
-                        var exists = File.Exists(originalFileName);
+                        var exists = File.Exists(originalFileName) && !File.Exists(saveFileName);
 
                         ProfileData data = null;
                         SaveContainer container = null;
@@ -65,8 +65,15 @@ namespace Rusty
                                 _profileData = container;
 
                                 // If the old file is deleted but the save then fails, the migrated
-                                // settings live only in memory until the next save.
-                                File.Delete(originalFileName);
+                                // settings live only in memory until the next save. An old file that
+                                // cannot be deleted stays; rusty.dat is read from then on.
+                                try
+                                {
+                                    File.Delete(originalFileName);
+                                }
+                                catch
+                                {
+                                }
 
                                 SaveProfile();
 
@@ -179,15 +186,14 @@ namespace Rusty
             try
             {
                 var serializer = new XmlSerializer(typeof(T));
-                var stream = string.IsNullOrEmpty(content) 
+                using (var stream = string.IsNullOrEmpty(content) 
                     ? 
                     (Stream)new FileStream(filename, FileMode.Open, FileAccess.Read) 
                     : 
-                    StringToStream(content);
-                T result = (T)serializer.Deserialize(stream);
-                stream.Close();
-
-                return result;
+                    StringToStream(content))
+                {
+                    return (T)serializer.Deserialize(stream);
+                }
             }
             catch (Exception)
             {
