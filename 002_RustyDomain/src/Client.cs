@@ -111,6 +111,7 @@ namespace Rusty.Domain
 
         public bool Connect(string host, int port, string password)
         {
+            Dispose();
             try
             {
 
@@ -127,7 +128,7 @@ namespace Rusty.Domain
             }
             catch (Exception)
             {
-
+                Dispose();
                 return false;
             }
 

@@ -177,7 +177,7 @@ namespace Rusty.Domain
                     int toRead = (int)Math.Min(buffer.Length, length - received.Length);
                     int count = _stream.Read(buffer, 0, toRead);
                     received.Write(buffer, 0, count);
-                    if (received.Length == 0)
+                    if (count == 0)
                     {
                         errors++;
                     }

@@ -131,6 +131,12 @@ namespace Rusty.Domain
             Ip = ip;
             Port = port;
 
+            if (_recieveThread != null && _recieveThread.IsAlive)
+            {
+                Kill();
+                _recieveThread.Join();
+            }
+
             if (_clientSocket != null)
             {
                 _clientSocket.Close();

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
@@ -52,6 +53,37 @@ namespace Rusty.Tests
             listener.Stop();
 
             Assert.False(new Client(null, null, null).Connect("127.0.0.1", port, "secret"));
+        }
+
+        [Fact]
+        public void ConnectionClosedInsideAPacketEndsInFatalError()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var fatal = new ManualResetEventSlim();
+            var client = new Client(response => { }, error => { }, error => fatal.Set());
+            try
+            {
+                Assert.True(client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "secret"));
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    var stream = peer.GetStream();
+                    var authPacket = new byte[20];
+                    for (var read = 0; read < authPacket.Length;)
+                    {
+                        read += stream.Read(authPacket, read, authPacket.Length - read);
+                    }
+                    // A packet that says it holds 20 bytes, then two of them and the end of the stream.
+                    stream.Write(BitConverter.GetBytes(20).Concat(new byte[2]).ToArray(), 0, 6);
+                }
+
+                Assert.True(fatal.Wait(10000));
+            }
+            finally
+            {
+                client.Dispose();
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -37,6 +37,26 @@ namespace Rusty.Tests
                     connection.Kill();
                     Assert.True(SpinWait.SpinUntil(() => errors.Contains("Disconnected"), 5000));
                 }
+
+                // Connecting again while connected leaves the new connection working.
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Assert.True(connection.Connect("127.0.0.1", port, "secret"));
+                using (listener.AcceptTcpClient())
+                {
+                    Assert.True(connection.Connect("127.0.0.1", port, "secret"));
+                    using (var peer = listener.AcceptTcpClient())
+                    {
+                        var reader = new StreamReader(peer.GetStream());
+                        var writer = new StreamWriter(peer.GetStream()) { AutoFlush = true };
+
+                        Assert.Equal("secret", reader.ReadLine());
+                        Thread.Sleep(500);
+                        writer.WriteLine("Game version 2");
+                        Assert.True(SpinWait.SpinUntil(() => received.Contains("Game version 2"), 5000));
+                        connection.Send("version");
+                        Assert.Equal("version", reader.ReadLine());
+                    }
+                }
             }
             finally
             {

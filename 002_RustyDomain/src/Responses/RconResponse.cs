@@ -23,7 +23,9 @@ namespace Rusty.Domain.Responses
             if (packets.Count == 0)
             {
                 ResponseType = ServerResponseType.Value;
-                RequestId = requestId + 1;
+                RequestId = requestId;
+                Packets = packets;
+                ConnectionId = connectionId;
                 Content = "Empty response.";
                 return;
             }
