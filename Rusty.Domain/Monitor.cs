@@ -17,7 +17,7 @@ namespace Rusty.Domain
             _error = error;
             // The thread starts in the constructor and ends only once _client.Running reads false
             // at the top of a pass.
-            _thread = new Thread(new ThreadStart(Run));
+            _thread = new Thread(Run);
             _thread.Start();
         }
 

@@ -14,7 +14,6 @@ namespace Rusty.Domain
     {
         internal event EventHandler<DataReceivedEventArgs> DataReceived;
 
-        private const int _packetLength = 4;
         private const int _readBufferSize = 4096;
         private const int _minimumMessageLength = RconPacket.RequestIdLength + RconPacket.TypeLength + RconPacket.TerminatorLength;
         private bool alreadyAuthed;
@@ -65,7 +64,7 @@ namespace Rusty.Domain
                         }
                     }
 
-                    var sizeBytes = ReadFromSocket(_packetLength);
+                    var sizeBytes = ReadFromSocket(RconPacket.PacketSizeLength);
 
                     int messageLength = BitConverter.ToInt32(sizeBytes, 0);
                     if (messageLength < _minimumMessageLength)
@@ -97,22 +96,21 @@ namespace Rusty.Domain
                     }
                     else if (_client.Requests.ContainsKey(packet.RequestId))
                     {
-                        var realId = packet.RequestId;
-                        PendingRequest request = _client.Requests[realId];
+                        PendingRequest request = _client.Requests[packet.RequestId];
                         request.State = RequestState.Done;
                         List<RconResponsePacket> matchingPackets = loose
-                            .Where(x => x.RequestId == realId && !x.IsEndResponsePacket)
+                            .Where(x => x.RequestId == packet.RequestId && !x.IsEndResponsePacket)
                             .ToList();
 
                         if (request.Callback != null)
                         {
                             matchingPackets.Add(packet);
-                            request.Callback(new RconResponse(matchingPackets.ToList(), _client.Id, realId));
+                            request.Callback(new RconResponse(matchingPackets.ToList(), _client.Id, packet.RequestId));
                         }
 
                         if (alreadyAuthed == false && _connectedEvent != null)
                         {
-                            ServerResponseType responseType = RconResponse.GetResponseType(matchingPackets.ToList());
+                            ServerResponseType responseType = RconResponse.GetResponseType(matchingPackets);
 
                             if (responseType == ServerResponseType.Auth)
                             {
@@ -126,7 +124,6 @@ namespace Rusty.Domain
                             loose.Remove(matchingPackets[i]);
                         }
 
-                        _client.RemoveFromDictionary(realId);
                         _client.RemoveFromDictionary(packet.RequestId);
 
                         isLoose = false;

@@ -28,13 +28,13 @@ namespace Rusty.Domain.Packets
             int index = 0;
 
             sizeBytes.CopyTo(bytes, index);
-            index += sizeof(Int32);
+            index += PacketSizeLength;
 
             requestIdBytes.CopyTo(bytes, index);
-            index += sizeof(Int32);
+            index += RequestIdLength;
 
             typeBytes.CopyTo(bytes, index);
-            index += sizeof(Int32);
+            index += TypeLength;
 
             commandBytes.CopyTo(bytes, index);
             index += commandBytes.Length;
