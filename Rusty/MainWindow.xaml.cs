@@ -49,7 +49,7 @@ namespace Rusty
         private int currentCommandIndex = 0;
         private Player selectedPlayer = null;
         private bool fireSaveEvent = true;
-        private System.Timers.Timer refreshTimer = new System.Timers.Timer();
+        private Timer refreshTimer = new Timer();
         private Thread _timedCommandsThread;
         private string trackerServerId = string.Empty;
         public MainWindow()
@@ -148,8 +148,7 @@ namespace Rusty
                 FirstAuxiliaryButtonText = "Cancel",
             };
 
-            var result = await DialogManager.ShowMessageAsync(this, title, message, type, settings);
-            return result;
+            return await DialogManager.ShowMessageAsync(this, title, message, type, settings);
 
         }
 
@@ -160,9 +159,7 @@ namespace Rusty
                 AffirmativeButtonText = "Ok"
             };
 
-            var result = await DialogManager.ShowInputAsync(this, title, message, settings);
-
-            return result;
+            return await DialogManager.ShowInputAsync(this, title, message, settings);
 
         }
 
@@ -470,82 +467,78 @@ namespace Rusty
                 ClearRustPlayers(server.Players);
             }, DispatcherPriority.Background);
 
-            using (var playerIt = server.Players.GetEnumerator())
+            foreach (var item in server.Players)
             {
-                while (playerIt.MoveNext())
+                var player = _rustPlayers.FirstOrDefault(x => x.Name == item.Name);
+                if (player == null)
                 {
-                    var item = playerIt.Current;
-                    var player = _rustPlayers.FirstOrDefault(x => x.Name == item.Name);
-                    if (player == null)
+                    try
                     {
-                        try
+                        this.Dispatcher.Invoke(() =>
                         {
-                            this.Dispatcher.Invoke(() =>
+                            var connectionString = item.Name + " connected";
+                            AdminLog(connectionString);
+                            _rustPlayers.Add(item);
+                            if (statusHasRunOnce)
                             {
-                                var connectionString = item.Name + " connected";
-                                AdminLog(connectionString);
-                                _rustPlayers.Add(item);
-                                if (statusHasRunOnce)
+                                foreach (var command in Utilities.Profile.TimedCommands.Where(x => x.Enabled && x.TriggerOnPlayerConnect)
+                                )
                                 {
-                                    foreach (var command in Utilities.Profile.TimedCommands.Where(x => x.Enabled && x.TriggerOnPlayerConnect)
-                                    )
+                                    if (command.TriggerSpecificSteamIds)
                                     {
-                                        if (command.TriggerSpecificSteamIds)
+                                        var values = command.TriggerSteamIds.Replace("\r","").Split('\n');
+                                        if (!values.Any(x => item.Id == x))
                                         {
-                                            var values = command.TriggerSteamIds.Replace("\r","").Split('\n');
-                                            if (!values.Any(x => item.Id == x))
-                                            {
-                                                continue;
-                                            }
+                                            continue;
                                         }
-
-                                        RunTimedCmd(command, item);
                                     }
+
+                                    RunTimedCmd(command, item);
                                 }
-                            }, DispatcherPriority.Background);
-                        }
-                        catch
-                        {
-                        }
-                        continue;
+                            }
+                        }, DispatcherPriority.Background);
                     }
-
-                    player.Ping = item.Ping;
-                    player.Time = item.Time;
-                    player.Ip = item.Ip;
-
-                    if (Utilities.Profile.KickHighPingPlayers)
+                    catch
                     {
-                        if (player.LastPingWarning.AddMinutes(1) < DateTime.Now && player.PingInt >= Utilities.Profile.PlayerPingLimit)
-                        {
-                            player.LastPingWarning = DateTime.Now;
-                            var kick = true;
-                            if (Utilities.Profile.WarnHighPingPlayers && player.PingWarningCount < Utilities.Profile.PingWarnings)
-                            {
-                                kick = false;
-                                player.PingWarningCount += 1;
-                                SendCommand("say " + player.Name +
-                                            ", your ping is too high and you will be kicked if this continues.");
-                            }
+                    }
+                    continue;
+                }
 
-                            if (kick)
-                            {
-                                SendCommand("kick " + player.Id + " \"Your ping is too high, server limit is " +
-                                            Utilities.Profile.PlayerPingLimit + "\"");
-                                var message = "Player " + player.Name + " kicked due to high ping (" + player.Ping + ")";
-                                AdminLog(message);
-                                Output(message);
-                            }
+                player.Ping = item.Ping;
+                player.Time = item.Time;
+                player.Ip = item.Ip;
+
+                if (Utilities.Profile.KickHighPingPlayers)
+                {
+                    if (player.LastPingWarning.AddMinutes(1) < DateTime.Now && player.PingInt >= Utilities.Profile.PlayerPingLimit)
+                    {
+                        player.LastPingWarning = DateTime.Now;
+                        var kick = true;
+                        if (Utilities.Profile.WarnHighPingPlayers && player.PingWarningCount < Utilities.Profile.PingWarnings)
+                        {
+                            kick = false;
+                            player.PingWarningCount += 1;
+                            SendCommand("say " + player.Name +
+                                        ", your ping is too high and you will be kicked if this continues.");
+                        }
+
+                        if (kick)
+                        {
+                            SendCommand("kick " + player.Id + " \"Your ping is too high, server limit is " +
+                                        Utilities.Profile.PlayerPingLimit + "\"");
+                            var message = "Player " + player.Name + " kicked due to high ping (" + player.Ping + ")";
+                            AdminLog(message);
+                            Output(message);
                         }
                     }
                 }
-
-                statusHasRunOnce = true;
-                this.Dispatcher.Invoke(() =>
-                {
-                    RefreshPlayersList();
-                });
             }
+
+            statusHasRunOnce = true;
+            this.Dispatcher.Invoke(() =>
+            {
+                RefreshPlayersList();
+            });
             if (!vacThreadRunning)
             {
                 new Thread(() =>
@@ -632,7 +625,7 @@ namespace Rusty
                 time = (double.Parse(timeString) % 24);
                 TimeSpan t = TimeSpan.FromHours(time);
                 var displayTime = t.Hours + ":" +
-                                  ((t.Minutes.ToString().Length == 1) ? "0" + t.Minutes.ToString() : t.Minutes.ToString()).ToString();
+                                  ((t.Minutes.ToString().Length == 1) ? "0" + t.Minutes.ToString() : t.Minutes.ToString());
             }
             catch
             {
@@ -906,21 +899,20 @@ namespace Rusty
                 rustClient = new Client(ConsoleOutput, ErrorInThread, FatalError, null);
                 success = rustClient.Connect(Profile.Host, port, Profile.Password);
             }
-            catch (Exception e)
+            catch
             {
-                var message = e.Message;
                 try
                 {
                     if (RconClient == null)
                     {
                         Output("Connecting to server on auxiliary port...");
-                        var profile2 = this.Profile;
-                        var port2 = profile2.Port;
+                        var profile = this.Profile;
+                        var port = profile.Port;
                         rustClient = new Client(ConsoleOutput, ErrorInThread, FatalError, null);
-                        success = rustClient.Connect(Profile.Host, port2, Profile.Password);
+                        success = rustClient.Connect(Profile.Host, port, Profile.Password);
                     }
                 }
-                catch (Exception e2)
+                catch
                 {
                 }
             }
@@ -979,7 +971,7 @@ namespace Rusty
                         success = RconClient.Connect(Profile.Host, port, Profile.Password);
                     }
                 }
-                catch (Exception e2)
+                catch
                 {
                 }
             }
@@ -1324,8 +1316,7 @@ namespace Rusty
                 if (confirmResult == MessageDialogResult.Affirmative)
                 {
                     var reason = await DisplayInput("Ban " + playerName, "Enter a message (Optional)");
-                    var confirmText = reason;
-                    var command = "banid \"" + player.Id + "\" \"" + confirmText + "\"";
+                    var command = "banid \"" + player.Id + "\" \"" + reason + "\"";
                     SendRconCommand(command, delegate(RconResponse response)
                     {
                         Thread.Sleep(100);
@@ -1360,7 +1351,7 @@ namespace Rusty
 
         private void AdminMessageText_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 SendAdminMessage();
             }
@@ -1406,7 +1397,7 @@ namespace Rusty
             {
                 RconCommandText.Text = textAssignment;
             }
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 this.SendCommand();
             }
@@ -1607,37 +1598,37 @@ namespace Rusty
 
         private void CopySteamId(object sender, RoutedEventArgs e)
         {
-            var c = (PlayerListView.SelectedItem as Player);
-            if (c != null)
+            var player = PlayerListView.SelectedItem as Player;
+            if (player != null)
             {
-                CopyToClipBoard(c.Id);
+                CopyToClipBoard(player.Id);
             }
         }
 
         private void CopyPlayerIp(object sender, RoutedEventArgs e)
         {
-            var c = (PlayerListView.SelectedItem as Player);
-            if (c != null)
+            var player = PlayerListView.SelectedItem as Player;
+            if (player != null)
             {
-                CopyToClipBoard(c.Ip);
+                CopyToClipBoard(player.Ip);
             }
         }
 
         private void CopyPlayerName(object sender, RoutedEventArgs e)
         {
-            var c = (PlayerListView.SelectedItem as Player);
-            if (c != null)
+            var player = PlayerListView.SelectedItem as Player;
+            if (player != null)
             {
-                CopyToClipBoard(c.Name);
+                CopyToClipBoard(player.Name);
             }
         }
 
         private void GoToSteamProfile(object sender, RoutedEventArgs e)
         {
-            var c = (PlayerListView.SelectedItem as Player);
-            if (c != null)
+            var player = PlayerListView.SelectedItem as Player;
+            if (player != null)
             {
-                System.Diagnostics.Process.Start("http://steamcommunity.com/profiles/" + c.Id);
+                System.Diagnostics.Process.Start("http://steamcommunity.com/profiles/" + player.Id);
             }
         }
 
@@ -1723,7 +1714,6 @@ namespace Rusty
 
         private void UpdateGearSetClick(object sender, RoutedEventArgs e)
         {
-            var gearSet = GetSelectedGearSet();
             var name = "";
             var amount = 0;
             var isSet = AddOrUpdateGearSetItem(out amount, out name);

@@ -227,12 +227,12 @@ namespace Rusty
             var logStr = "Error occured at " + DateTime.Now.ToString() + System.Environment.NewLine;
             logStr += "-------------------------------------------------------------------------------------------" + System.Environment.NewLine;
 
-            var variableEx = e;
-            while (variableEx != null)
+            var current = e;
+            while (current != null)
             {
-                logStr += variableEx.Message + System.Environment.NewLine;
+                logStr += current.Message + System.Environment.NewLine;
                 logStr += "-------------------------------------------------------------------------------------------" + System.Environment.NewLine;
-                variableEx = variableEx.InnerException;
+                current = current.InnerException;
             }
             logStr += "-------------------------------------------------------------------------------------------" + System.Environment.NewLine;
             logStr += e.StackTrace;
