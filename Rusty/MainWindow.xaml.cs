@@ -2018,7 +2018,7 @@ namespace Rusty
         {
             closeTimedCommandsThreads();
             var threadId = Guid.NewGuid();
-            var t = new Thread(new ThreadStart(() =>
+            var t = new Thread(() =>
             {
                 var triggeredOnLoad = Utilities.Profile.TimedCommands.Where(x => x.Enabled && x.TriggerOnRustyConnect);
                 foreach (var command in triggeredOnLoad)
@@ -2058,7 +2058,7 @@ namespace Rusty
                         Utilities.LogError(ex);
                     }
                 }
-            }));
+            });
 
             runningThreads[threadId] = true;
             t.Start();
